@@ -160,6 +160,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
 				StatusMessage = "FFmpeg installed. Restarting...";
 
 				// Restart the app so the updated PATH is picked up
+				Environment.SetEnvironmentVariable("PATH", Environment.GetEnvironmentVariable("PATH") + Path.PathSeparator + installedPath);
 				await _adminService.RestartAppAfterFfmpegInstallation();
 			}
 			catch (Exception ex)

@@ -27,11 +27,11 @@ public class AdminService
 
 		if (isAdmin)
 		{
-			var currentPath = Environment.GetEnvironmentVariable("PATH", EnvironmentVariableTarget.Machine) ?? string.Empty;
+			var currentPath = Environment.GetEnvironmentVariable("PATH", EnvironmentVariableTarget.User) ?? string.Empty;
 			if (!currentPath.Contains(newPath, StringComparison.OrdinalIgnoreCase))
 			{
 				var updatedPath = string.IsNullOrEmpty(currentPath) ? newPath : currentPath + Path.PathSeparator + newPath;
-				Environment.SetEnvironmentVariable("PATH", updatedPath, EnvironmentVariableTarget.Machine);
+				Environment.SetEnvironmentVariable("PATH", updatedPath, EnvironmentVariableTarget.User);
 			}
 			return;
 		}
@@ -67,6 +67,7 @@ public class AdminService
 			catch (Exception ex)
 			{
 				MessageBox.Show("Failed to restart with admin privileges: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+				throw;
 			}
 		}
 		else

@@ -45,11 +45,11 @@ public class FfmpegAddon
 		var principal = new System.Security.Principal.WindowsPrincipal(identity);
 		if (principal.IsInRole(System.Security.Principal.WindowsBuiltInRole.Administrator))
 		{
-			var currentPath = Environment.GetEnvironmentVariable("PATH", EnvironmentVariableTarget.Machine) ?? string.Empty;
+			var currentPath = Environment.GetEnvironmentVariable("PATH", EnvironmentVariableTarget.User) ?? string.Empty;
 			if (!currentPath.Contains(newPath, StringComparison.OrdinalIgnoreCase))
 			{
 				var updatedPath = string.IsNullOrEmpty(currentPath) ? newPath : currentPath + Path.PathSeparator + newPath;
-				Environment.SetEnvironmentVariable("PATH", updatedPath, EnvironmentVariableTarget.Machine);
+				Environment.SetEnvironmentVariable("PATH", updatedPath, EnvironmentVariableTarget.User);
 			}
 		}
 		else
@@ -169,6 +169,7 @@ public class FfmpegAddon
 				catch (Exception ex)
 				{
 					MessageBox.Show("Failed to restart with admin privileges: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+					throw;
 				}
 			}
 			else

@@ -46,7 +46,15 @@ public static class YoutubeDownloader
 			return null;
 
 		var audioPath = Path.GetTempFileName();
-		await _youtubeClient.Videos.Streams.DownloadAsync(audioStreamInfo, audioPath);
+		try
+		{
+			await _youtubeClient.Videos.Streams.DownloadAsync(audioStreamInfo, audioPath);
+		}
+		catch
+		{
+			File.Delete(audioPath);
+			throw;
+		}
 		return new MirinoFileStream(await ConvertToMp3(audioPath), ToFileName(video.Title, "mp3"));
 	}
 
@@ -61,8 +69,17 @@ public static class YoutubeDownloader
 
 		var videoPath = Path.GetTempFileName();
 		var audioPath = Path.GetTempFileName();
-		await _youtubeClient.Videos.Streams.DownloadAsync(videoStreamInfo, videoPath);
-		await _youtubeClient.Videos.Streams.DownloadAsync(audioStreamInfo, audioPath);
+		try
+		{
+			await _youtubeClient.Videos.Streams.DownloadAsync(videoStreamInfo, videoPath);
+			await _youtubeClient.Videos.Streams.DownloadAsync(audioStreamInfo, audioPath);
+		}
+		catch
+		{
+			File.Delete(videoPath);
+			File.Delete(audioPath);
+			throw;
+		}
 		return new MirinoFileStream(await MergeVideoAndAudio(videoPath, audioPath), ToFileName(video.Title, "mp4"));
 	}
 
